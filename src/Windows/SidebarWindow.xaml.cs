@@ -1030,7 +1030,7 @@ public partial class SidebarWindow : Window
             return _settingsView;
         }
 
-        _settingsView = new SettingsPanelView(_controller, showFooter: false);
+        _settingsView = new SettingsPanelView(_controller, showCancel: false);
         // Deferred so the settings view finishes its close handler before it is hidden.
         _settingsView.CloseRequested += () => Dispatcher.BeginInvoke(new Action(() =>
         {
