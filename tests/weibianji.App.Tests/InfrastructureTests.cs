@@ -1,3 +1,4 @@
+using weibianji.App.Docking;
 using weibianji.App.Infrastructure;
 using weibianji.App.Localization;
 
@@ -38,5 +39,23 @@ public sealed class InfrastructureTests
     {
         Assert.Equal("已添加图片，本条共 3 张。", UiText.Format("CsFmt_ae06f0c4b042", 3));
         Assert.Equal("共 12 条备忘", UiText.Get("AllMemosWindow_Text_005").Replace("0", "12"));
+    }
+}
+
+public sealed class SettingsTests
+{
+    [Fact]
+    public void Settings_round_trip_and_a_missing_or_unreadable_file_gives_the_defaults()
+    {
+        string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
+        Assert.Equal(new UiSettings(), UiSettings.Load(file));
+
+        UiSettings changed = new() { DockSide = DockSide.Left, BubbleOffsetX = 12.5, AllMemosShortcut = "Ctrl+Shift+K" };
+        changed.Save(file);
+        Assert.Equal(changed, UiSettings.Load(file));
+
+        File.WriteAllText(file, "{ not json");
+        Assert.Equal(new UiSettings(), UiSettings.Load(file));
+        File.Delete(file);
     }
 }
