@@ -237,12 +237,20 @@ public sealed partial class DockController
         }
         else
         {
-            if (!_sidebar.IsEditing)
+            // 用户正在打字、或打开了设置、存档等面板时，展开规则不去收起它。
+            if (!_sidebar.IsEditing && _sidebar.IsDefaultPanel)
             {
                 _sidebar.Hide();
             }
 
-            _entry.Show();
+            if (_sidebar.Visibility == Visibility.Visible)
+            {
+                _entry.Hide();
+            }
+            else
+            {
+                _entry.Show();
+            }
         }
 
         return app;

@@ -9,9 +9,7 @@ public sealed class SqliteCurrentMemoOverviewStore(SqliteDatabase database, AppS
 
     public IReadOnlyList<CurrentMemoOverviewItem> LoadAllActiveMemos()
     {
-        using SqliteConnection connection = database.Open();
-        using SqliteCommand command = SqliteDatabase.Command(
-            connection,
+        List<CurrentMemoOverviewItem> items = database.Query(
             """
             SELECT t.scope_key, t.content, t.attachments, t.updated_at, 1, t.id, s.display_name
             FROM todos t LEFT JOIN sessions s ON s.id = t.scope_key AND s.app_id = t.app_id
@@ -21,27 +19,26 @@ public sealed class SqliteCurrentMemoOverviewStore(SqliteDatabase database, AppS
             FROM memos m LEFT JOIN sessions s ON s.id = m.scope_key AND s.app_id = m.app_id
             WHERE m.app_id = $app AND (m.content <> '' OR m.attachments <> '[]')
             """,
+            ReadItem,
             ("$app", scope.AppId));
-        using SqliteDataReader reader = command.ExecuteReader();
-        List<CurrentMemoOverviewItem> items = [];
-        while (reader.Read())
-        {
-            string content = reader.GetString(1);
-            IReadOnlyList<MemoAttachment> attachments = SqliteCurrentMemoStore.ParseAttachments(reader.GetString(2));
-            long updated = reader.GetInt64(3);
-            string? name = reader.IsDBNull(6) ? null : reader.GetString(6);
-            items.Add(new CurrentMemoOverviewItem(
-                ScopeKey: reader.GetString(0),
-                ObjectName: name ?? UnboundObjectName,
-                Content: content,
-                Summary: MemoOverviewText.BuildSummary(content, attachments.Count),
-                UpdatedAt: updated > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(updated) : DateTimeOffset.MinValue,
-                IsBound: name is not null,
-                IsTodo: reader.GetInt64(4) == 1,
-                TodoId: reader.GetInt64(5),
-                Attachments: attachments));
-        }
-
         return items.OrderByDescending(i => i.UpdatedAt).ToList();
+    }
+
+    private static CurrentMemoOverviewItem ReadItem(SqliteDataReader reader)
+    {
+        string content = reader.GetString(1);
+        IReadOnlyList<MemoAttachment> attachments = SqliteCurrentMemoStore.ParseAttachments(reader.GetString(2));
+        long updated = reader.GetInt64(3);
+        string? name = reader.IsDBNull(6) ? null : reader.GetString(6);
+        return new CurrentMemoOverviewItem(
+            ScopeKey: reader.GetString(0),
+            ObjectName: name ?? UnboundObjectName,
+            Content: content,
+            Summary: MemoOverviewText.BuildSummary(content, attachments.Count),
+            UpdatedAt: updated > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(updated) : DateTimeOffset.MinValue,
+            IsBound: name is not null,
+            IsTodo: reader.GetInt64(4) == 1,
+            TodoId: reader.GetInt64(5),
+            Attachments: attachments);
     }
 }

@@ -12,20 +12,11 @@ public sealed class SqliteCurrentMemoStore(SqliteDatabase database, AppScope sco
 {
     public IReadOnlyList<MemoTodo> LoadTodos(string scopeKey)
     {
-        using SqliteConnection connection = database.Open();
-        using SqliteCommand command = SqliteDatabase.Command(
-            connection,
+        return database.Query(
             "SELECT id, scope_key, content, attachments FROM todos WHERE app_id = $app AND scope_key = $scope ORDER BY sort_order, id",
+            ReadTodo,
             ("$app", scope.AppId),
             ("$scope", scopeKey));
-        using SqliteDataReader reader = command.ExecuteReader();
-        List<MemoTodo> todos = [];
-        while (reader.Read())
-        {
-            todos.Add(ReadTodo(reader));
-        }
-
-        return todos;
     }
 
     public MemoTodo AddTodo(string scopeKey, string content)
@@ -38,9 +29,7 @@ public sealed class SqliteCurrentMemoStore(SqliteDatabase database, AppScope sco
 
     public void UpdateTodo(long id, string content, IReadOnlyList<MemoAttachment> attachments)
     {
-        using SqliteConnection connection = database.Open();
-        SqliteDatabase.Execute(
-            connection,
+        database.Execute(
             "UPDATE todos SET content = $content, attachments = $attachments, updated_at = $now WHERE id = $id AND app_id = $app",
             ("$content", content),
             ("$attachments", SerializeAttachments(attachments)),
@@ -142,16 +131,12 @@ public sealed class SqliteCurrentMemoStore(SqliteDatabase database, AppScope sco
 
     public CurrentMemo LoadMemo(string scopeKey)
     {
-        using SqliteConnection connection = database.Open();
-        using SqliteCommand command = SqliteDatabase.Command(
-            connection,
-            "SELECT content, attachments FROM memos WHERE app_id = $app AND scope_key = $scope ORDER BY updated_at DESC LIMIT 1",
-            ("$app", scope.AppId),
-            ("$scope", scopeKey));
-        using SqliteDataReader reader = command.ExecuteReader();
-        return reader.Read()
-            ? new CurrentMemo(reader.GetString(0), ParseAttachments(reader.GetString(1)))
-            : new CurrentMemo(string.Empty, []);
+        return database.Query(
+                "SELECT content, attachments FROM memos WHERE app_id = $app AND scope_key = $scope ORDER BY updated_at DESC LIMIT 1",
+                reader => new CurrentMemo(reader.GetString(0), ParseAttachments(reader.GetString(1))),
+                ("$app", scope.AppId),
+                ("$scope", scopeKey))
+            .FirstOrDefault() ?? new CurrentMemo(string.Empty, []);
     }
 
     public void SaveMemo(string scopeKey, string content, IReadOnlyList<MemoAttachment> attachments)
@@ -182,20 +167,11 @@ public sealed class SqliteCurrentMemoStore(SqliteDatabase database, AppScope sco
 
     public IReadOnlyList<ArchivedMemo> LoadArchives(string scopeKey)
     {
-        using SqliteConnection connection = database.Open();
-        using SqliteCommand command = SqliteDatabase.Command(
-            connection,
+        return database.Query(
             "SELECT id, scope_key, content, attachments FROM archives WHERE app_id = $app AND scope_key = $scope ORDER BY archived_at DESC, id DESC",
+            ReadArchive,
             ("$app", scope.AppId),
             ("$scope", scopeKey));
-        using SqliteDataReader reader = command.ExecuteReader();
-        List<ArchivedMemo> archives = [];
-        while (reader.Read())
-        {
-            archives.Add(ReadArchive(reader));
-        }
-
-        return archives;
     }
 
     public MemoTodo? RestoreArchive(long archiveId, string scopeKey)
@@ -286,24 +262,24 @@ public sealed class SqliteCurrentMemoStore(SqliteDatabase database, AppScope sco
 
     private MemoTodo? FindTodo(SqliteConnection connection, long id)
     {
-        using SqliteCommand command = SqliteDatabase.Command(
-            connection,
-            "SELECT id, scope_key, content, attachments FROM todos WHERE id = $id AND app_id = $app",
-            ("$id", id),
-            ("$app", scope.AppId));
-        using SqliteDataReader reader = command.ExecuteReader();
-        return reader.Read() ? ReadTodo(reader) : null;
+        return SqliteDatabase.Query(
+                connection,
+                "SELECT id, scope_key, content, attachments FROM todos WHERE id = $id AND app_id = $app",
+                ReadTodo,
+                ("$id", id),
+                ("$app", scope.AppId))
+            .FirstOrDefault();
     }
 
     private ArchivedMemo? FindArchive(SqliteConnection connection, long id)
     {
-        using SqliteCommand command = SqliteDatabase.Command(
-            connection,
-            "SELECT id, scope_key, content, attachments FROM archives WHERE id = $id AND app_id = $app",
-            ("$id", id),
-            ("$app", scope.AppId));
-        using SqliteDataReader reader = command.ExecuteReader();
-        return reader.Read() ? ReadArchive(reader) : null;
+        return SqliteDatabase.Query(
+                connection,
+                "SELECT id, scope_key, content, attachments FROM archives WHERE id = $id AND app_id = $app",
+                ReadArchive,
+                ("$id", id),
+                ("$app", scope.AppId))
+            .FirstOrDefault();
     }
 
     private void DeleteTodoRow(SqliteConnection connection, long id)

@@ -71,6 +71,31 @@ public sealed class SqliteDatabase(string path)
         transaction.Commit();
     }
 
+    internal List<T> Query<T>(string sql, Func<SqliteDataReader, T> read, params (string Name, object? Value)[] parameters)
+    {
+        using SqliteConnection connection = Open();
+        return Query(connection, sql, read, parameters);
+    }
+
+    internal static List<T> Query<T>(SqliteConnection connection, string sql, Func<SqliteDataReader, T> read, params (string Name, object? Value)[] parameters)
+    {
+        using SqliteCommand command = Command(connection, sql, parameters);
+        using SqliteDataReader reader = command.ExecuteReader();
+        List<T> rows = [];
+        while (reader.Read())
+        {
+            rows.Add(read(reader));
+        }
+
+        return rows;
+    }
+
+    internal int Execute(string sql, params (string Name, object? Value)[] parameters)
+    {
+        using SqliteConnection connection = Open();
+        return Execute(connection, sql, parameters);
+    }
+
     internal static int Execute(SqliteConnection connection, string sql, params (string Name, object? Value)[] parameters)
     {
         using SqliteCommand command = Command(connection, sql, parameters);

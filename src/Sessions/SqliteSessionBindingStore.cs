@@ -31,9 +31,7 @@ public sealed class SqliteSessionBindingStore(SqliteDatabase database, AppScope 
     public SessionBinding Create(string displayName)
     {
         SessionBinding binding = new(Guid.NewGuid().ToString("N"), displayName.Trim(), [], string.Empty);
-        using SqliteConnection connection = database.Open();
-        SqliteDatabase.Execute(
-            connection,
+        database.Execute(
             "INSERT INTO sessions (id, app_id, display_name) VALUES ($id, $app, $name)",
             ("$id", binding.Id),
             ("$app", scope.AppId),
@@ -49,9 +47,7 @@ public sealed class SqliteSessionBindingStore(SqliteDatabase database, AppScope 
             return;
         }
 
-        using SqliteConnection connection = database.Open();
-        SqliteDatabase.Execute(
-            connection,
+        database.Execute(
             "UPDATE sessions SET ocr_aliases = $aliases WHERE app_id = $app AND id = $id",
             ("$aliases", JsonSerializer.Serialize(binding.OcrAliases.Append(alias))),
             ("$app", scope.AppId),
@@ -60,9 +56,7 @@ public sealed class SqliteSessionBindingStore(SqliteDatabase database, AppScope 
 
     public void SetFingerprint(string id, string fingerprint)
     {
-        using SqliteConnection connection = database.Open();
-        SqliteDatabase.Execute(
-            connection,
+        database.Execute(
             "UPDATE sessions SET title_fingerprint = $fingerprint WHERE app_id = $app AND id = $id",
             ("$fingerprint", fingerprint),
             ("$app", scope.AppId),
@@ -94,19 +88,13 @@ public sealed class SqliteSessionBindingStore(SqliteDatabase database, AppScope 
 
     private List<SessionBinding> Query(string sql, params (string Name, object? Value)[] parameters)
     {
-        using SqliteConnection connection = database.Open();
-        using SqliteCommand command = SqliteDatabase.Command(connection, sql, parameters);
-        using SqliteDataReader reader = command.ExecuteReader();
-        List<SessionBinding> bindings = [];
-        while (reader.Read())
-        {
-            bindings.Add(new SessionBinding(
+        return database.Query(
+            sql,
+            reader => new SessionBinding(
                 reader.GetString(0),
                 reader.GetString(1),
                 JsonSerializer.Deserialize<string[]>(reader.GetString(2)) ?? [],
-                reader.GetString(3)));
-        }
-
-        return bindings;
+                reader.GetString(3)),
+            parameters);
     }
 }
