@@ -29,13 +29,8 @@ public sealed class SqliteCurrentMemoStore(SqliteDatabase database, AppScope sco
 
     public void UpdateTodo(long id, string content, IReadOnlyList<MemoAttachment> attachments)
     {
-        database.Execute(
-            "UPDATE todos SET content = $content, attachments = $attachments, updated_at = $now WHERE id = $id AND app_id = $app",
-            ("$content", content),
-            ("$attachments", SerializeAttachments(attachments)),
-            ("$now", Now()),
-            ("$id", id),
-            ("$app", scope.AppId));
+        using SqliteConnection connection = database.Open();
+        UpdateTodoRow(connection, id, content, attachments);
         logger.Log("edit", scope.AppId, string.Empty, id, content);
     }
 
@@ -78,32 +73,26 @@ public sealed class SqliteCurrentMemoStore(SqliteDatabase database, AppScope sco
         }
 
         // 所选部分移入存档，其余部分留在待办里。
-        (string archivedText, IReadOnlyList<MemoAttachment> archivedImages, string keptText, IReadOnlyList<MemoAttachment> keptImages) = kind switch
+        (MemoTodo archivedPart, MemoTodo kept) = kind switch
         {
-            ArchiveContentKind.ImagesOnly => (string.Empty, todo.Attachments, todo.Content, (IReadOnlyList<MemoAttachment>)[]),
-            ArchiveContentKind.TextOnly => (todo.Content, [], string.Empty, todo.Attachments),
-            _ => (todo.Content, todo.Attachments, string.Empty, []),
+            ArchiveContentKind.ImagesOnly => (todo with { Content = string.Empty }, todo with { Attachments = [] }),
+            ArchiveContentKind.TextOnly => (todo with { Attachments = [] }, todo with { Content = string.Empty }),
+            _ => (todo, todo with { Content = string.Empty, Attachments = [] }),
         };
-        if (string.IsNullOrWhiteSpace(archivedText) && archivedImages.Count == 0)
+        if (archivedPart.IsEmpty)
         {
             return null;
         }
 
         using SqliteTransaction transaction = connection.BeginTransaction();
-        ArchivedMemo archived = InsertArchive(connection, todo.ScopeKey, archivedText, archivedImages);
-        if (string.IsNullOrWhiteSpace(keptText) && keptImages.Count == 0)
+        ArchivedMemo archived = InsertArchive(connection, todo.ScopeKey, archivedPart.Content, archivedPart.Attachments);
+        if (kept.IsEmpty)
         {
             DeleteTodoRow(connection, id);
         }
         else
         {
-            SqliteDatabase.Execute(
-                connection,
-                "UPDATE todos SET content = $content, attachments = $attachments, updated_at = $now WHERE id = $id",
-                ("$content", keptText),
-                ("$attachments", SerializeAttachments(keptImages)),
-                ("$now", Now()),
-                ("$id", id));
+            UpdateTodoRow(connection, id, kept.Content, kept.Attachments);
         }
 
         transaction.Commit();
@@ -280,6 +269,18 @@ public sealed class SqliteCurrentMemoStore(SqliteDatabase database, AppScope sco
                 ("$id", id),
                 ("$app", scope.AppId))
             .FirstOrDefault();
+    }
+
+    private void UpdateTodoRow(SqliteConnection connection, long id, string content, IReadOnlyList<MemoAttachment> attachments)
+    {
+        SqliteDatabase.Execute(
+            connection,
+            "UPDATE todos SET content = $content, attachments = $attachments, updated_at = $now WHERE id = $id AND app_id = $app",
+            ("$content", content),
+            ("$attachments", SerializeAttachments(attachments)),
+            ("$now", Now()),
+            ("$id", id),
+            ("$app", scope.AppId));
     }
 
     private void DeleteTodoRow(SqliteConnection connection, long id)
