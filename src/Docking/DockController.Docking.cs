@@ -35,7 +35,6 @@ public sealed partial class DockController
     private bool? _expandOverride;
     /// <summary>每个会话只算一次：用户在侧边栏里勾掉最后一条时，不会把正在用的侧边栏收起。</summary>
     private bool? _hasPendingTodos;
-    private bool _appInFront;
     private bool _passRunning;
     private int _ticks;
     private string _dismissedAssociations = string.Empty;
@@ -107,7 +106,7 @@ public sealed partial class DockController
     private async void OnPollTick(object? sender, EventArgs e)
     {
         NativeWindowInfo? app = UpdateDocking();
-        if (app is null || _passRunning || !_appInFront)
+        if (app is null || _passRunning)
         {
             return;
         }
@@ -140,7 +139,7 @@ public sealed partial class DockController
         if (signature is not null && (signature != runtime.LastTitleWatchSignature || _ticks % RecheckTicks == 0))
         {
             runtime.LastTitleWatchSignature = signature;
-            await RunRecognitionPassAsync();
+            await RunRecognitionPassAsync(app);
         }
 
         if (!Settings.EnableCrossConversationAssociationAlerts || _ticks % ChatPassTicks != 0 || runtime.MessageRegion is not { IsEmpty: false } region)
@@ -179,7 +178,7 @@ public sealed partial class DockController
     /// 按前台窗口摆放侧边栏与入口。会话应用或本程序的窗口在前台时，侧边栏停在会话应用窗口旁；
     /// 其他程序在前台、或会话应用最小化、关闭时都隐藏——用户正在侧边栏里打字时除外。
     /// </summary>
-    /// <returns>会话应用的窗口（未最小化时）。</returns>
+    /// <returns>会话应用本身在前台时它的窗口，自动识别只在这时进行；否则为 null。</returns>
     private NativeWindowInfo? UpdateDocking()
     {
         if (_sidebar is null || _entry is null)
@@ -211,7 +210,6 @@ public sealed partial class DockController
         _appWindow = app;
         bool ownFront = front?.ProcessId == Environment.ProcessId;
         bool appFront = front is not null && Current.Adapter.OwnsProcess(front.ProcessName);
-        _appInFront = appFront;
         if (app is null || app.IsMinimized)
         {
             // 会话应用不在时，用户仍可在本程序的窗口里使用侧边栏（例如从托盘展开）。
@@ -253,7 +251,7 @@ public sealed partial class DockController
             }
         }
 
-        return app;
+        return appFront ? app : null;
     }
 
     private void HideAll()

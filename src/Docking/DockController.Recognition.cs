@@ -24,7 +24,7 @@ public sealed partial class DockController
 
     public void RecognizeNow()
     {
-        _ = RunRecognitionPassAsync();
+        _ = RunRecognitionPassAsync(null);
     }
 
     /// <returns>清洗后的标题与 null；或 null 与失败原因。</returns>
@@ -105,11 +105,17 @@ public sealed partial class DockController
         return null;
     }
 
-    private async Task RunRecognitionPassAsync()
+    /// <param name="window">轮询已找到的会话应用窗口；为 null 时在这里查找。</param>
+    private async Task RunRecognitionPassAsync(NativeWindowInfo? window)
     {
+        if (_recognizing)
+        {
+            return;
+        }
+
         AppRuntime runtime = Current;
-        NativeWindowInfo? window = FindAppWindow(runtime);
-        if (_recognizing || window is null)
+        window ??= FindAppWindow(runtime);
+        if (window is null)
         {
             return;
         }
