@@ -33,6 +33,7 @@ public sealed class AppRuntime
     public System.Drawing.Rectangle? TitleRegion { get; set; }
     public System.Drawing.Rectangle? MessageRegion { get; set; }
     public System.Drawing.Size TitleRegionWindowSize { get; set; }
+    public double TitleRegionScale { get; set; }
     public string LastOcrText { get; set; } = string.Empty;
     public string LastTitleFingerprint { get; set; } = string.Empty;
     public string LastTitleWatchSignature { get; set; }

@@ -241,14 +241,16 @@ public sealed partial class DockController
         return $"未找到{runtime.Scope.DisplayName}窗口，请先打开并还原{runtime.Scope.DisplayName}。";
     }
 
-    /// <summary>截取标题栏；窗口尺寸变化时先由适配器重算标题栏与消息区。窗口太小时为 null。</summary>
+    /// <summary>截取标题栏；窗口尺寸或显示缩放变化时先由适配器重算标题栏与消息区。窗口太小时为 null。</summary>
     private static Bitmap? CaptureTitle(AppRuntime runtime, NativeWindowInfo window)
     {
-        if (runtime.TitleRegion is null || runtime.TitleRegionWindowSize != window.Bounds.Size)
+        double scale = NativeWindowEnumeration.DpiScale(window.Handle);
+        if (runtime.TitleRegion is null || runtime.TitleRegionWindowSize != window.Bounds.Size || runtime.TitleRegionScale != scale)
         {
-            runtime.TitleRegion = runtime.Adapter.TitleRegion(window.Bounds.Size);
-            runtime.MessageRegion = runtime.Adapter.MessageRegion(window.Bounds.Size);
+            runtime.TitleRegion = runtime.Adapter.TitleRegion(window.Bounds.Size, scale);
+            runtime.MessageRegion = runtime.Adapter.MessageRegion(window.Bounds.Size, scale);
             runtime.TitleRegionWindowSize = window.Bounds.Size;
+            runtime.TitleRegionScale = scale;
         }
 
         return CaptureRegion(runtime.TitleRegion.Value, window);

@@ -11,8 +11,10 @@ public interface IConversationAppAdapter
     bool OwnsProcess(string processName);
 
     /// <summary>会话标题所在区域，相对窗口左上角，单位为设备像素。</summary>
-    Rectangle TitleRegion(Size windowSize);
+    /// <param name="scale">窗口的显示缩放（1 为 100%），应用的界面随它放大。</param>
+    Rectangle TitleRegion(Size windowSize, double scale);
 
     /// <summary>聊天消息区域，相对窗口左上角，单位为设备像素。</summary>
-    Rectangle MessageRegion(Size windowSize);
+    /// <param name="scale">窗口的显示缩放（1 为 100%），应用的界面随它放大。</param>
+    Rectangle MessageRegion(Size windowSize, double scale);
 }

@@ -22,16 +22,22 @@ public sealed class WeChatAdapter : IConversationAppAdapter
             || string.Equals(processName, "Weixin", StringComparison.OrdinalIgnoreCase);
     }
 
-    public Rectangle TitleRegion(Size windowSize)
+    public Rectangle TitleRegion(Size windowSize, double scale)
     {
         // 右上角是置顶、最小化、关闭等按钮，不属于标题。
-        return Clip(new Rectangle(ChatLeft, 0, windowSize.Width - ChatLeft - TitleButtonsWidth, TitleHeight), windowSize);
+        int left = Scaled(ChatLeft, scale);
+        return Clip(new Rectangle(left, 0, windowSize.Width - left - Scaled(TitleButtonsWidth, scale), Scaled(TitleHeight, scale)), windowSize);
     }
 
-    public Rectangle MessageRegion(Size windowSize)
+    public Rectangle MessageRegion(Size windowSize, double scale)
     {
-        return Clip(new Rectangle(ChatLeft, TitleHeight, windowSize.Width - ChatLeft, windowSize.Height - TitleHeight - InputHeight), windowSize);
+        int left = Scaled(ChatLeft, scale);
+        int top = Scaled(TitleHeight, scale);
+        return Clip(new Rectangle(left, top, windowSize.Width - left, windowSize.Height - top - Scaled(InputHeight, scale)), windowSize);
     }
+
+    /// <summary>上面的尺寸是 100% 缩放时的设备像素，微信的界面随窗口的 DPI 放大。</summary>
+    private static int Scaled(int pixels, double scale) => (int)Math.Round(pixels * scale);
 
     /// <summary>窗口太小放不下这一块时返回空矩形。</summary>
     private static Rectangle Clip(Rectangle region, Size windowSize)

@@ -92,9 +92,9 @@ public sealed class SessionTests : IDisposable
 
         Assert.True(adapter.OwnsProcess("WeChat") && adapter.OwnsProcess("weixin"));
         Assert.False(adapter.OwnsProcess("QQ"));
-        System.Drawing.Rectangle title = adapter.TitleRegion(new System.Drawing.Size(1000, 700));
+        System.Drawing.Rectangle title = adapter.TitleRegion(new System.Drawing.Size(1000, 700), 1);
         Assert.True(title.Width > 0 && title.Right <= 1000 && title.Bottom < 700);
-        Assert.True(adapter.MessageRegion(new System.Drawing.Size(1000, 700)).Top >= title.Bottom);
-        Assert.True(adapter.TitleRegion(new System.Drawing.Size(200, 700)).IsEmpty);
+        Assert.True(adapter.MessageRegion(new System.Drawing.Size(1000, 700), 1).Top >= title.Bottom);
+        Assert.True(adapter.TitleRegion(new System.Drawing.Size(200, 700), 1).IsEmpty);
     }
 }

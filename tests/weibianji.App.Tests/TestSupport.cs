@@ -52,9 +52,9 @@ public sealed class OtherAdapter : IConversationAppAdapter
 
     public bool OwnsProcess(string processName) => processName == "Other";
 
-    public Rectangle TitleRegion(Size windowSize) => Rectangle.Empty;
+    public Rectangle TitleRegion(Size windowSize, double scale) => Rectangle.Empty;
 
-    public Rectangle MessageRegion(Size windowSize) => Rectangle.Empty;
+    public Rectangle MessageRegion(Size windowSize, double scale) => Rectangle.Empty;
 }
 
 /// <summary>An OCR engine whose answers a test sets; it never reads the bitmap.</summary>
