@@ -281,6 +281,7 @@ public sealed partial class DockController : IDisposable
         {
             runtime.CurrentBindingId = string.Empty;
             runtime.UnbindEvidenceCount = 0;
+            runtime.Registration.Clear();
         }
 
         _detailScopeKey = null;

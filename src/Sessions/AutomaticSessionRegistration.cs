@@ -43,4 +43,12 @@ public sealed class AutomaticSessionRegistration
         _count = 0;
         return unmatchedTitle;
     }
+
+    /// <summary>清空本地数据后登记过的会话都已删除，同样的标题须能再次登记。</summary>
+    public void Clear()
+    {
+        _registered.Clear();
+        _candidate = string.Empty;
+        _count = 0;
+    }
 }

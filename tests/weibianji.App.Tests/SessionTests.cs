@@ -67,7 +67,7 @@ public sealed class SessionTests : IDisposable
     }
 
     [Fact]
-    public void Registration_needs_the_same_read_on_consecutive_passes_and_registers_once()
+    public void Registration_needs_the_same_read_on_consecutive_passes_and_registers_once_until_cleared()
     {
         AutomaticSessionRegistration registration = new();
 
@@ -83,6 +83,12 @@ public sealed class SessionTests : IDisposable
         Assert.Null(registration.Observe("新群"));
         Assert.Null(registration.Observe("新群"));
         Assert.Null(registration.Observe("新群"));
+
+        // Once local data is cleared, the same title can be registered again.
+        registration.Clear();
+        Assert.Null(registration.Observe("新群"));
+        Assert.Null(registration.Observe("新群"));
+        Assert.Equal("新群", registration.Observe("新群"));
     }
 
     [Fact]
