@@ -175,9 +175,20 @@ public sealed partial class DockController
 
         if (match is not null)
         {
+            bool readingChanged = runtime.LastOcrText != match.CleanedText;
             runtime.LastOcrText = match.CleanedText;
+            if (readingChanged && ReferenceEquals(runtime, Current))
+            {
+                // 未绑定时侧边栏标题是最近的读法，从一个认不出的会话换到另一个时也要跟着变。
+                _sidebar?.Refresh();
+                UpdateConversationStatus();
+            }
+
             WindowDiagnosticLogger.Instance.SetStatus("ocr", $"{reading.Ocr!.Engine}：{match.CleanedText}（{match.Best?.DisplayName ?? "无匹配"} {match.BestScore:0.00}）");
-            target = match.IsReliable ? match.Best : null;
+            // 难分高下的读法（如 张三 与 张三丰）只要当前绑定在最高分里，就确认当前会话，不算认不出。
+            SessionBinding? current = new[] { match.Best, match.SecondScore == match.BestScore ? match.Second : null }
+                .FirstOrDefault(b => b is not null && b.Id == runtime.CurrentBindingId);
+            target = match.IsReliable ? match.Best : match.BestScore >= TitleTolerance ? current : null;
         }
         else
         {
