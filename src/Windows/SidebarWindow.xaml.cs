@@ -363,6 +363,8 @@ public partial class SidebarWindow : Window
             if (insertIndex != null && insertIndex >= 0 && insertIndex <= _todos.Count)
             {
                 _todos.Insert(insertIndex.Value, vm);
+                // 库里的新待办排在末尾，存下屏幕上的顺序，重新载入时它才留在这里。
+                _controller.Memos.ReorderTodos(_controller.CurrentScopeKey, _todos.Select(t => t.Id).ToList());
             }
             else
             {
