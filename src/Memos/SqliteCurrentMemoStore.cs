@@ -57,7 +57,12 @@ public sealed class SqliteCurrentMemoStore(SqliteDatabase database, AppScope sco
         }
 
         using SqliteTransaction transaction = connection.BeginTransaction();
-        InsertArchive(connection, todo.ScopeKey, todo.Content, todo.Attachments);
+        // 空白的待办勾掉就删去，不在历史里留一张空卡片。
+        if (!todo.IsEmpty)
+        {
+            InsertArchive(connection, todo.ScopeKey, todo.Content, todo.Attachments);
+        }
+
         DeleteTodoRow(connection, id);
         transaction.Commit();
         logger.Log("complete", scope.AppId, todo.ScopeKey, id, todo.Content);

@@ -56,12 +56,14 @@ public sealed class MemoStoreTests : IDisposable
     }
 
     [Fact]
-    public void Complete_moves_the_whole_todo_into_the_archive()
+    public void Complete_moves_the_whole_todo_into_the_archive_and_removes_a_blank_one()
     {
         MemoTodo todo = _memos.AddTodo(_scope, "买票");
         _memos.UpdateTodo(todo.Id, "买票", [Image]);
+        MemoTodo blank = _memos.AddTodo(_scope, string.Empty);
 
         _memos.CompleteAndArchiveTodo(todo.Id);
+        _memos.CompleteAndArchiveTodo(blank.Id);
 
         Assert.Empty(_memos.LoadTodos(_scope));
         ArchivedMemo archived = Assert.Single(_memos.LoadArchives(_scope));
