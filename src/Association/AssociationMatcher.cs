@@ -43,7 +43,10 @@ public static class AssociationMatcher
         {
             string content = Fold(memo.Content, MemoSeparator);
             // 名称用识别标题时的清洗规则，去掉群人数等后缀；未绑定的范围没有可提及的名称。
-            string name = memo.IsBound ? Fold(OcrDisplayNameMatcher.Clean(memo.ObjectName), MemoSeparator) : string.Empty;
+            string cleanedName = memo.IsBound ? OcrDisplayNameMatcher.Clean(memo.ObjectName) : string.Empty;
+            string name = Fold(cleanedName, MemoSeparator);
+            // 判断是否提到名称时，名称与聊天行用同一分隔符折叠，含空格、标点的名称才对得上。
+            string mentioned = Fold(cleanedName, LineSeparator).Trim(LineSeparator);
             AssociationHit? best = null;
             foreach (string line in folded)
             {
@@ -53,7 +56,7 @@ public static class AssociationMatcher
                     continue;
                 }
 
-                AssociationLevel level = name.Length > 0 && line.Contains(name, StringComparison.Ordinal)
+                AssociationLevel level = mentioned.Length > 0 && line.Contains(mentioned, StringComparison.Ordinal)
                     ? AssociationLevel.Strong
                     : AssociationLevel.Related;
                 AssociationHit hit = new(memo, level, Math.Round(score, 2));

@@ -61,6 +61,16 @@ public sealed class AssociationTests
     }
 
     [Fact]
+    public void A_line_naming_a_conversation_with_punctuation_in_its_name_gives_a_strong_hit()
+    {
+        CurrentMemoOverviewItem memo = Memo("a", "A组-财务", "报销");
+
+        AssociationHit hit = Assert.Single(AssociationMatcher.Match(["明天问 A组-财务 的人"], [memo], "current", NoCustomWords));
+
+        Assert.Equal(AssociationLevel.Strong, hit.Level);
+    }
+
+    [Fact]
     public void Custom_words_are_saved_trimmed_without_blanks_or_repeats_and_loaded_back()
     {
         string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
