@@ -158,8 +158,9 @@ public sealed partial class DockController
                 : AssociationMatcher.Match(lines, runtime.Overview.LoadAllActiveMemos(), scope, blacklist);
         });
         string hitSignature = AssociationSignature(hits);
-        // 没有新关联时保留原来的；被忽略的同一批不再出现。
-        if (hits.Count == 0 || hitSignature == _dismissedAssociations || !ReferenceEquals(runtime, Current))
+        // 没有新关联时保留原来的；被忽略的同一批不再出现；等读聊天区时提醒被关掉了也不显示。
+        if (hits.Count == 0 || hitSignature == _dismissedAssociations || !ReferenceEquals(runtime, Current)
+            || !Settings.EnableCrossConversationAssociationAlerts)
         {
             return;
         }

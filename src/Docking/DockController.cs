@@ -294,6 +294,13 @@ public sealed partial class DockController : IDisposable
     private string? SaveSettings(UiSettings settings)
     {
         Settings = settings;
+        if (!settings.EnableCrossConversationAssociationAlerts && ActiveAssociations.Count > 0)
+        {
+            // 关掉提醒时，已显示的关联卡片也一并收起。
+            ActiveAssociations = [];
+            _sidebar?.Refresh();
+        }
+
         _sidebar?.ApplyCornerRadius(settings.WindowCornerRadius);
         UpdateDocking();
         try
