@@ -127,6 +127,8 @@ public sealed partial class DockController : IDisposable
         DetailDisplayName = objectName;
         _hasPendingTodos = null;
         _sidebar?.Refresh();
+        // 侧边栏打开旧版单条备忘时会把它升级为待办，所有备忘窗口里的旧行随之失效。
+        _allMemos?.Reload();
         ExpandSidebar();
     }
 
