@@ -30,7 +30,7 @@ public sealed class AssociationBlacklistEditor : Window
         buttons.HorizontalAlignment = HorizontalAlignment.Right;
         buttons.Margin = new Thickness(0, 8, 0, 0);
         TextBlock hint = UiFactory.Text(
-            "每行一个词，含这些词的聊天不会触发关联提醒。“好的”“收到”等常用语已内置。",
+            "每行一个词，这些词本身不会引起关联提醒，聊天里的其他文字照常比对。“好的”“收到”等常用语已内置。",
             12, "#6B7280", null, true, new Thickness(0, 0, 0, 8));
 
         DockPanel root = new() { Margin = new Thickness(12) };
