@@ -276,6 +276,8 @@ public sealed class AutoUpdateService : IDisposable
     {
         var sb = new StringBuilder();
         sb.AppendLine("@echo off");
+        // 脚本以 UTF-8 写入，而 cmd 默认按 OEM 代码页读取；先切到 65001，含中文等字符的路径才不会乱码
+        sb.AppendLine("chcp 65001 >NUL");
         sb.AppendLine("setlocal");
         sb.AppendLine("set /a RETRIES=0");
         sb.AppendLine(":waitloop");
