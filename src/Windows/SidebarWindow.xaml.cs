@@ -1130,7 +1130,9 @@ public partial class SidebarWindow : Window
         if (e.Key == Key.Enter)
         {
             e.Handled = true;
-            OnBindClick(sender, e);
+            // 绑定仍在等待时按钮已禁用，回车同样不能再发起一次绑定
+            if (BindButton.IsEnabled)
+                OnBindClick(sender, e);
         }
     }
 
