@@ -2,7 +2,11 @@ using System.Drawing;
 using System.Windows;
 using System.Windows.Resources;
 using System.Windows.Threading;
+using weibianji.App.Docking;
 using weibianji.App.Infrastructure;
+using weibianji.App.Localization;
+using weibianji.App.Memos;
+using weibianji.App.Windows;
 using WinForms = System.Windows.Forms;
 
 namespace weibianji.App;
@@ -14,7 +18,7 @@ namespace weibianji.App;
 public partial class App : Application
 {
     private SingleInstanceManager? _singleInstance;
-    private weibianji.App.Docking.DockController? _controller;
+    private DockController? _controller;
     private MainWindow? _mainWindow;
     private WinForms.NotifyIcon? _trayIcon;
     private bool _shuttingDown;
@@ -43,7 +47,7 @@ public partial class App : Application
             WindowDiagnosticLogger.Instance.Error("启动失败", exception);
             MessageBox.Show(
                 $"微边记启动失败：{exception.Message}",
-                weibianji.App.Localization.UiText.Get("SidebarWindow_Text_024"),
+                UiText.Get("SidebarWindow_Text_024"),
                 MessageBoxButton.OK,
                 MessageBoxImage.Error);
             ShutdownNow();
@@ -61,17 +65,17 @@ public partial class App : Application
     private void StartServices()
     {
         // 先确保数据目录存在，并把诊断日志落到该目录。
-        weibianji.App.Memos.LocalDataDirectoryService dataService = new(null);
+        LocalDataDirectoryService dataService = new(null);
         dataService.EnsureCreated();
         WindowDiagnosticLogger.Instance.Configure(dataService.LogsDirectory);
         WindowDiagnosticLogger.Instance.Info(
-            $"微边记 v{weibianji.App.Windows.SidebarWindow.AppVersion} 启动");
+            $"微边记 v{SidebarWindow.AppVersion} 启动");
 
-        weibianji.App.Memos.SqliteDatabase database = new(dataService.DatabasePath);
+        SqliteDatabase database = new(dataService.DatabasePath);
         database.Initialize();
-        weibianji.App.Memos.AppScopeMigrator.Migrate(database);
+        AppScopeMigrator.Migrate(database);
 
-        _controller = new weibianji.App.Docking.DockController(dataService, database);
+        _controller = new DockController(dataService, database);
         _controller.ExitRequested += ExitApplication;
         _mainWindow = new MainWindow(_controller);
         CreateTrayIcon();
@@ -96,7 +100,7 @@ public partial class App : Application
 
         _trayIcon = new WinForms.NotifyIcon
         {
-            Text = $"{weibianji.App.Localization.UiText.Get("SidebarWindow_Text_024")} {AppVersionInfo.DisplayVersion}",
+            Text = $"{UiText.Get("SidebarWindow_Text_024")} {AppVersionInfo.DisplayVersion}",
             Icon = LoadTrayIcon(),
             ContextMenuStrip = menu,
             Visible = true,

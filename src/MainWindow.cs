@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
+using weibianji.App.Docking;
 using weibianji.App.Infrastructure;
 
 namespace weibianji.App;
@@ -7,9 +8,9 @@ namespace weibianji.App;
 /// <summary>运行状态窗口：关闭时只隐藏，真正退出由托盘菜单触发。</summary>
 public partial class MainWindow : Window
 {
-    private readonly weibianji.App.Docking.DockController _controller;
+    private readonly DockController _controller;
 
-    public MainWindow(weibianji.App.Docking.DockController controller)
+    public MainWindow(DockController controller)
     {
         _controller = controller;
         InitializeComponent();

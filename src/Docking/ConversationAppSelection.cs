@@ -1,5 +1,3 @@
-using weibianji.App.Docking;
-
 namespace weibianji.App.Docking;
 
 public sealed class ConversationAppSelection

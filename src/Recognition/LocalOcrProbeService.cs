@@ -94,7 +94,7 @@ public sealed class LocalOcrProbeService : IOcrProbeService
             || ex is InvalidOperationException
             || ex is ArgumentException
             || ex is IOException
-            || ex is System.TypeInitializationException
+            || ex is TypeInitializationException
             || ex is PlatformNotSupportedException)
         {
             // Windows OCR 依赖 WinRT + 本地语言包。

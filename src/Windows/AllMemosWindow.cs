@@ -5,7 +5,9 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
 using System.Windows.Data;
+using weibianji.App.Docking;
 using weibianji.App.Infrastructure;
+using weibianji.App.Localization;
 using weibianji.App.Memos;
 
 namespace weibianji.App.Windows;
@@ -30,11 +32,11 @@ public sealed class AllMemoRow(int index, CurrentMemoOverviewItem item)
 
 public partial class AllMemosWindow : Window
 {
-    private readonly weibianji.App.Docking.DockController _controller;
+    private readonly DockController _controller;
     private readonly ObservableCollection<AllMemoRow> _rows = [];
     private readonly ICollectionView _view;
 
-    public AllMemosWindow(weibianji.App.Docking.DockController controller)
+    public AllMemosWindow(DockController controller)
     {
         InitializeComponent();
         _controller = controller ?? throw new ArgumentNullException(nameof(controller));
@@ -81,7 +83,7 @@ public partial class AllMemosWindow : Window
 
     private void RefreshSummary()
     {
-        SummaryText.Text = weibianji.App.Localization.UiText.Get("AllMemosWindow_Text_005")
+        SummaryText.Text = UiText.Get("AllMemosWindow_Text_005")
             .Replace("0", _rows.Count.ToString());
         int visible = _view.Cast<object>().Count();
         EmptyText.Visibility = visible == 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -154,7 +156,7 @@ public partial class AllMemosWindow : Window
             }
         }
         catch (Exception exception) when (exception is InvalidOperationException
-            or System.ComponentModel.Win32Exception)
+            or Win32Exception)
         {
             WindowDiagnosticLogger.Instance.Error("跳转失败", exception);
             SummaryText.Text = exception.Message;

@@ -856,7 +856,7 @@ public partial class SidebarWindow : Window
 
             // Walks the visual tree where possible and falls back to the logical tree for
             // non-visual elements, such as Run, that have no visual parent.
-            current = current is System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D
+            current = current is Visual or System.Windows.Media.Media3D.Visual3D
                 ? VisualTreeHelper.GetParent(current)
                 : LogicalTreeHelper.GetParent(current);
         }
@@ -1065,7 +1065,7 @@ public partial class SidebarWindow : Window
     {
         RecognitionDrawer.Visibility = Show(_drawerOpen);
         RecognitionDrawerButton.RenderTransformOrigin = new Point(0.5, 0.5);
-        RecognitionDrawerButton.RenderTransform = new System.Windows.Media.RotateTransform(_drawerOpen ? 180 : 0);
+        RecognitionDrawerButton.RenderTransform = new RotateTransform(_drawerOpen ? 180 : 0);
         UpdateFingerprintButton.IsEnabled = _controller.CurrentBinding != null;
         // The name box is not overwritten while the user is typing in it; a bound name only fills
         // an empty box, while OCR text replaces it.
@@ -1136,7 +1136,7 @@ public partial class SidebarWindow : Window
         }
     }
 
-    private async Task RunDrawerActionAsync(System.Windows.Controls.Button button, Func<Task<string>> action)
+    private async Task RunDrawerActionAsync(Button button, Func<Task<string>> action)
     {
         // The button stays disabled for the whole await so it cannot be re-entered, and the
         // finally block re-enables it even after a failure.
