@@ -112,7 +112,7 @@ public sealed class AutoUpdateService : IDisposable
 
             if (AppVersionInfo.Compare(manifest.Version, AppVersionInfo.Current) <= 0)
             {
-                var sourceDisplay = Uri.TryCreate(sourceUrl, UriKind.Absolute, out var su) ? su.Host : sourceUrl;
+                var sourceDisplay = Uri.TryCreate(sourceUrl, UriKind.Absolute, out var sourceUri) ? sourceUri.Host : sourceUrl;
                 var status = $"已是最新版本 {AppVersionInfo.DisplayVersion}（云端源：{sourceDisplay}）";
                 LastStatus = status;
                 WindowDiagnosticLogger.Instance.SetStatus("update", status);
